@@ -75,10 +75,10 @@ namespace Brironix.CloudFactory.Shared.ProxyClient
 
         private static Uri TranslateForFileStorage(Uri uri)
         {
-            string environment = uri.Host.Split('.').Reverse().Skip(4).First();
-            var    builder     = new UriBuilder(uri);
+            string account = uri.Host.Split('.').Reverse().Skip(4).First();
+            var    builder = new UriBuilder(uri);
             builder.Host = ProxyHost;
-            builder.Path = $"/storage/{environment}" + builder.Path;
+            builder.Path = $"/storage/{account}" + builder.Path;
             return builder.Uri;
         }
     }
